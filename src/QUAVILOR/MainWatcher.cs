@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Management;
+using System.Threading;
+using Microsoft.Win32;
+using ProcessWatcher;
+namespace SNOWDROP.QUAVILOR
+{
+    class MainWatcher
+    {
+        public List<Thread> wl = new List<Thread>();
+        public List<ProcessWatcher.ProcessWatcher> pwl = new List<ProcessWatcher.ProcessWatcher>();
+        private ProcessWatcher.ProcessWatcher procWatcher;
+        public MainWatcher()
+        {
+            
+        }
+        public void watchstart()
+        {
+            String regPath;
+            String installPath;
+            
+            try
+            {
+                regPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Quavilor\HotelTV";
+                installPath = (String)Registry.GetValue(regPath, "InstallLocation", null);
+                if (installPath == null)
+                {
+                    // On 64-bit Windows a 32-bit installer writes under Wow6432Node, so that view
+                    // is tried second.
+                    regPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\Quavilor\HotelTV";
+                    installPath = (String)Registry.GetValue(regPath, "InstallLocation", null);
+                }
+       
+                // For an install path of C:\H this gives C:\H\htdocs\bin\hoteltvdtv.ini.
+                String iniFilePath = installPath + Path.DirectorySeparatorChar +  @"htdocs\bin\hoteltvdtv.ini";
+
+                INIParser parser = new INIParser(iniFilePath);
+
+                String regKey = parser.GetPrivateProfileString("GLOBALSETTING", "REGKEY",null);
+                String bin = parser.GetPrivateProfileString("GLOBALSETTING", "BIN", null);
+                String watchtime = parser.GetPrivateProfileString("GLOBALSETTING", "TIME", null);
+                // COUNT gives how many sections App1..AppN are read; numbering starts at 1, so 0
+                // starts nothing.
+                int iniCount = Convert.ToInt32(parser.GetPrivateProfileString("GLOBALSETTING", "COUNT", null));
+                
+                // Clears leftover php.exe processes before any watcher exists, so these kills
+                // trigger no restart.
+                ProcessStop("php.exe");
+                Thread.Sleep(10);
+                Log.logbasepath = installPath;
+                for (int i = 1; i <= iniCount; i++)
+                {
+                    INIItem appheader = parser.GetAppHeaderItem("App" + i.ToString());
+                    String wParam = parser.GetPrivateProfileString("App" + i.ToString(),"PHP",null).Trim();
+                    String lParam = parser.GetPrivateProfileString("App" + i.ToString(),"EXEC",null).Trim();
+                    Log.WriteLine("SERVICE START " + " DateTime:" + DateTime.Now);
+                    // PHP entries run through the interpreter in Server\PHP5 with the install's
+                    // php.ini; others run from htdocs\bin.
+                    if (lParam.Trim() == "php.exe")
+                    {
+
+                        procWatcher = new ProcessWatcher.ProcessWatcher(lParam, wParam, watchtime);
+                        procWatcher.ProcessCreated += procWatcher_ProcessCreated;
+                        procWatcher.ProcessDeleted += procWatcher_ProcessDeleted;
+                        procWatcher.Start();
+                        pwl.Add(procWatcher);
+                       
+                        // Each watcher gets its own blocking thread, kept in wl so it can be
+                        // aborted at stop.
+                        MainWatcher watcher = new MainWatcher();
+                        Thread t = new Thread(watcher.watch);
+                        t.Start(procWatcher);
+                        wl.Add(t);
+                        String strCmdLine = installPath + "\\Server\\PHP5\\" + lParam;
+                        // With install path C:\H this gives "-c C:\H\php.ini C:\H\<BIN>\<PHP>".
+                        String strCmdParam = "-c " + installPath + "\\php.ini " + installPath + @"\" + bin + @"\" + wParam;
+                        ProcessStart(strCmdLine, strCmdParam);
+                    }
+                    else
+                    {
+                        procWatcher = new ProcessWatcher.ProcessWatcher(lParam, wParam, watchtime);
+                        procWatcher.ProcessCreated += procWatcher_ProcessCreated;
+                        procWatcher.ProcessDeleted += procWatcher_ProcessDeleted;
+                        procWatcher.Start();
+                        pwl.Add(procWatcher);
+
+                        MainWatcher watcher = new MainWatcher();
+                        Thread t = new Thread(watcher.watch);
+                        t.Start(procWatcher);
+                        wl.Add(t);
+                        ProcessStart(installPath + "\\htdocs\\bin\\" + lParam, wParam, ProcessWindowStyle.Minimized);
+                   }
+
+                }
+            }
+            catch (Exception e)
+            {
+                // Any failure ends the loop early; apps already started keep running and only the
+                // exception is logged.
+                Log.WriteLine(e.ToString());
+            }
+        }
+
+        private void watch(Object procWatcher)
+        {
+            ProcessWatcher.ProcessWatcher pWatcher = (ProcessWatcher.ProcessWatcher) procWatcher;
+            // Never exits by itself; the thread ends only when aborted.
+            while (true)
+            {
+                pWatcher.WaitForNextEvent(); 
+                Thread.Sleep(1);
+            }
+        }
+        private static void procWatcher_ProcessCreated(Win32_Process proc)
+        {
+           
+            Log.WriteLine("START ", proc.CommandLine + @" " + proc.ProcessId + "  DateTime:" + DateTime.Now);
+        }
+
+        private static void procWatcher_ProcessDeleted(Win32_Process proc)
+        {
+            // Keeps the arguments after the executable. For "C:\H\php.exe -c a.ini b.php", IndexOf
+            // finds "exe" and +4 skips "exe" and the space, leaving "-c a.ini b.php".
+            string CmdParam = proc.CommandLine.Substring(proc.CommandLine.IndexOf("exe") + 4);
+            Log.WriteLine("STOP ", proc.CommandLine + @" " + proc.ProcessId + "  DateTime:" + DateTime.Now);
+            // Relaunches the same executable with its old arguments, always in a Hidden window,
+            // even for apps first started Minimized.
+            ProcessStart(proc.ExecutablePath, CmdParam);
+      
+        }
+        static void ProcessStart(String executablepath, String argument)
+        {
+            ProcessStartInfo procStartInfo = new ProcessStartInfo();
+            procStartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+            procStartInfo.FileName = executablepath;
+            // Trim drops the leading space that the split in procWatcher_ProcessDeleted can leave.
+            procStartInfo.Arguments = ' ' + argument.Trim();
+            Process proc = new Process();
+            proc.StartInfo = procStartInfo;
+            proc.Start();
+        }
+
+        static void ProcessStart(String executablepath, String argument, ProcessWindowStyle processStyle)
+        {
+           
+            ProcessStartInfo procStartInfo = new ProcessStartInfo();
+            procStartInfo.WindowStyle = processStyle;
+            procStartInfo.FileName = executablepath;
+            procStartInfo.UseShellExecute = true;
+
+            procStartInfo.Arguments = ' '+ argument.Trim();
+            Process proc = new Process();
+            proc.StartInfo = procStartInfo;
+            proc.Start();
+          
+            
+        }
+
+        public static void ProcessStop(String processname)
+        {
+            // Backslashes and single quotes are escaped so the name fits inside the quoted WQL
+            // LIKE pattern.
+            string safeName = processname.Replace("\\", "\\\\").Replace("'", "\\'");
+            // Matches the name anywhere in the command line, including in a path or an argument.
+            string query = "SELECT CommandLine , ProcessId   FROM Win32_Process WHERE CommandLine LIKE '%" + safeName + "%'";
+            SelectQuery selectQuery = new SelectQuery(query);
+
+
+            ManagementScope scope = new ManagementScope(@"\\.\root\CIMV2");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, selectQuery);
+            ManagementObjectCollection collection = searcher.Get();
+
+            foreach (ManagementObject m in collection)
+            {
+                // Throws if the process has exited since the query ran.
+                Process process = Process.GetProcessById(Convert.ToInt32(m["ProcessId"]));
+                process.Kill(); 
+            }
+        }
+
+        private static void procWatcher_ProcessModified(Win32_Process proc)
+        {
+         
+        }
+
+        public void watchstop()
+        {
+            try
+            {
+                Log.WriteLine("SERVICE STOP " + " DateTime:" + DateTime.Now);
+                // Threads are aborted before their watchers are stopped.
+                foreach (Thread t in wl)
+                {
+                    t.Abort(t);
+                    while (System.Threading.ThreadState.Running == t.ThreadState)
+                    {
+                        System.Threading.Thread.Sleep(1);
+                    }
+                }
+                foreach (ProcessWatcher.ProcessWatcher procWatcher in pwl)
+                {
+                    procWatcher.Stop(); 
+                }
+            }
+            catch
+            {
+                
+            }
+
+        }
+    }
+}
