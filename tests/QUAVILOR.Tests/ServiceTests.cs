@@ -36,11 +36,13 @@ namespace SNOWDROP.QUAVILOR.Tests
                 stub = Path.GetDirectoryName(stub.TrimEnd(Path.DirectorySeparatorChar));
             }
             stub = Path.Combine(stub, "stubs", "HotelTV");
-            foreach (string file in Directory.GetFiles(stub, "*", SearchOption.AllDirectories).Where(f => !f.Contains("Logs")))
+            foreach (string file in Directory.GetFiles(stub, "*", SearchOption.AllDirectories).Select(f => f.Substring(stub.Length)))
             {
-                string copy = _install + file.Substring(stub.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
+                if (!file.Contains("Logs"))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_install + file));
+                    File.Copy(stub + file, _install + file);
+                }
             }
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Quavilor\HotelTV", "InstallLocation", _install);
         }
