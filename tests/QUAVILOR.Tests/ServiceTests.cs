@@ -81,11 +81,7 @@ namespace SNOWDROP.QUAVILOR.Tests
         [Fact]
         public void RestartsOnlyTheAppWhoseScriptEnded()
         {
-            var ini = new INIParser(Path.Combine(_install, "htdocs", "bin", "hoteltvdtv.ini"));
-            ini.WritePrivateProfileString("GLOBALSETTING", "COUNT", "3");
-            ini.WritePrivateProfileString("App3", "EXEC", "php.exe");
-            ini.WritePrivateProfileString("App3", "PHP", "channels.php");
-            ini.WriteToFile();
+            AddApp3("php.exe");
             _watcher.watchstart();
             Win32_Process channels = WaitFor(() => Running("php.exe").SingleOrDefault(p => p.CommandLine.EndsWith("channels.php")));
             Win32_Process epg = Running("php.exe").Single(p => p.CommandLine.EndsWith("epgupdate.php"));
@@ -102,11 +98,7 @@ namespace SNOWDROP.QUAVILOR.Tests
         [Fact]
         public void LogsAnAppWithoutExecAndKeepsTheAppsBeforeIt()
         {
-            var ini = new INIParser(Path.Combine(_install, "htdocs", "bin", "hoteltvdtv.ini"));
-            ini.WritePrivateProfileString("GLOBALSETTING", "COUNT", "3");
-            ini.WritePrivateProfileString("App3", "PHP", "channels.php");
-            ini.WriteToFile();
-
+            AddApp3(null);
             _watcher.watchstart();
 
             Assert.Contains("System.NullReferenceException", ReadLog(_install));
@@ -122,6 +114,21 @@ namespace SNOWDROP.QUAVILOR.Tests
             Assert.Equal("HotelCMSServer", service.ServiceName);
             Assert.Equal(ServiceStartMode.Automatic, service.StartType);
             Assert.Equal(ServiceAccount.LocalSystem, installer.Installers.OfType<ServiceProcessInstaller>().Single().Account);
+        }
+
+        /// <summary>
+        /// Adds App3, running channels.php, to this test's ini; it has no EXEC when exec is null.
+        /// </summary>
+        private void AddApp3(string exec)
+        {
+            var ini = new INIParser(Path.Combine(_install, "htdocs", "bin", "hoteltvdtv.ini"));
+            ini.WritePrivateProfileString("GLOBALSETTING", "COUNT", "3");
+            if (exec != null)
+            {
+                ini.WritePrivateProfileString("App3", "EXEC", exec);
+            }
+            ini.WritePrivateProfileString("App3", "PHP", "channels.php");
+            ini.WriteToFile();
         }
 
         /// <summary>
@@ -141,9 +148,11 @@ namespace SNOWDROP.QUAVILOR.Tests
         /// </summary>
         private List<Win32_Process> Running(string name)
         {
-            var query = new SelectQuery("SELECT CommandLine, ProcessId FROM Win32_Process WHERE CommandLine LIKE '%" + _install + "%'");
+            // The install is matched in C#, so no value is spliced into the WQL.
+            var query = new SelectQuery("SELECT CommandLine, ProcessId FROM Win32_Process WHERE CommandLine LIKE '%'");
             return new ManagementObjectSearcher(new ManagementScope(@"\\.\root\CIMV2"), query).Get()
-                .Cast<ManagementBaseObject>().Select(m => new Win32_Process(m)).Where(p => p.Name == name).ToList();
+                .Cast<ManagementBaseObject>().Select(m => new Win32_Process(m))
+                .Where(p => p.Name == name && p.CommandLine.Contains(_install)).ToList();
         }
 
         private static T WaitFor<T>(Func<T> probe)
