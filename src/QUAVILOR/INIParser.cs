@@ -98,9 +98,8 @@ namespace SNOWDROP.QUAVILOR
                 string val = line.Substring(index + 1).Trim();
                 int len = val.Length;
 
-                // Quotes are stripped only when more than two characters remain, so a value of
-                // just "" stays as two quote characters.
-                if (len > 2)
+                // Quotes are stripped from a value of two characters or more, so "" reads as empty.
+                if (len >= 2)
                 {
                     // " or ' 로 시작했으면 " or ' 로 끝나야 한다.
                     if ((val[0] == '\"' && val[len - 1] == '\"')

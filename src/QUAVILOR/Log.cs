@@ -26,21 +26,26 @@ namespace SNOWDROP.QUAVILOR
             var builder = new StringBuilder();
             // Built on every call so that crossing midnight yields a new date and switches files.
             var currentLogFilePath = logbasepath + Path.DirectorySeparatorChar + "Logs" + Path.DirectorySeparatorChar + Process.GetCurrentProcess().ProcessName + "." + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
-            if (currentLogFilePath != mLogFilePath)
+            // One thread at a time switches files, so the new file is opened only once.
+            lock (_logFileLock)
             {
-                mLogFilePath = currentLogFilePath;
+                if (currentLogFilePath != mLogFilePath)
+                {
+                    mLogFilePath = currentLogFilePath;
 
-                (new FileInfo(mLogFilePath)).Directory.Create();
+                    (new FileInfo(mLogFilePath)).Directory.Create();
 
-                // The old listener is detached before the new one is attached, so each line
-                // reaches only the current day's file.
-                Trace.Listeners.Remove(traceListener);
+                    // The old listener is detached and closed before the new one is attached, so
+                    // each line reaches only the current day's file.
+                    Trace.Listeners.Remove(traceListener);
+                    traceListener?.Close();
 
-                // Append keeps earlier lines of the same day; FileShare.Read lets other programs
-                // read the file while it is open.
-                traceListener = new TextWriterTraceListener(new FileStream(mLogFilePath, FileMode.Append, FileAccess.Write, FileShare.Read));
+                    // Append keeps earlier lines of the same day; FileShare.Read lets other programs
+                    // read the file while it is open.
+                    traceListener = new TextWriterTraceListener(new FileStream(mLogFilePath, FileMode.Append, FileAccess.Write, FileShare.Read));
 
-                Trace.Listeners.Add(traceListener);
+                    Trace.Listeners.Add(traceListener);
+                }
             }
 
             using (var writer = new StringWriter(builder))
@@ -75,6 +80,7 @@ namespace SNOWDROP.QUAVILOR
         }
 
         private static TextWriterTraceListener traceListener;
+        private static readonly object _logFileLock = new object();
 
         /// <summary>
         /// Appends each element as one field: null or an empty array gives "(null)", arrays

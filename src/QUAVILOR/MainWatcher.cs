@@ -75,8 +75,9 @@ namespace SNOWDROP.QUAVILOR
                         t.Start(procWatcher);
                         wl.Add(t);
                         String strCmdLine = installPath + "\\Server\\PHP5\\" + lParam;
-                        // With install path C:\H this gives "-c C:\H\php.ini C:\H\<BIN>\<PHP>".
-                        String strCmdParam = "-c " + installPath + "\\php.ini " + installPath + @"\" + bin + @"\" + wParam;
+                        // With install path C:\H this gives -c "C:\H\php.ini" "C:\H\<BIN>\<PHP>"; the
+                        // quotes keep a path with spaces one argument.
+                        String strCmdParam = "-c \"" + installPath + "\\php.ini\" \"" + installPath + @"\" + bin + @"\" + wParam + "\"";
                         ProcessStart(strCmdLine, strCmdParam);
                     }
                     else
@@ -122,9 +123,9 @@ namespace SNOWDROP.QUAVILOR
 
         private static void procWatcher_ProcessDeleted(Win32_Process proc)
         {
-            // Keeps the arguments after the executable. For "C:\H\php.exe -c a.ini b.php", IndexOf
-            // finds "exe" and +4 skips "exe" and the space, leaving "-c a.ini b.php".
-            string CmdParam = proc.CommandLine.Substring(proc.CommandLine.IndexOf("exe") + 4);
+            // Keeps the arguments after the executable. For "C:\H\PHP.EXE" -c a.ini b.php, IndexOf finds
+            // the process's name in any case and the closing quote is dropped, leaving " -c a.ini b.php".
+            string CmdParam = proc.CommandLine.Substring(proc.CommandLine.IndexOf(proc.Name, StringComparison.OrdinalIgnoreCase) + proc.Name.Length).TrimStart('"');
             Log.WriteLine("STOP ", proc.CommandLine + @" " + proc.ProcessId + "  DateTime:" + DateTime.Now);
             // Relaunches the same executable with its old arguments, always in a Hidden window,
             // even for apps first started Minimized.
@@ -175,9 +176,15 @@ namespace SNOWDROP.QUAVILOR
 
             foreach (ManagementObject m in collection)
             {
-                // Throws if the process has exited since the query ran.
-                Process process = Process.GetProcessById(Convert.ToInt32(m["ProcessId"]));
-                process.Kill(); 
+                try
+                {
+                    Process process = Process.GetProcessById(Convert.ToInt32(m["ProcessId"]));
+                    process.Kill(); 
+                }
+                catch (ArgumentException)
+                {
+                    // The process has exited since the query ran.
+                }
             }
         }
 
@@ -195,7 +202,7 @@ namespace SNOWDROP.QUAVILOR
                 foreach (Thread t in wl)
                 {
                     t.Abort(t);
-                    while (System.Threading.ThreadState.Running == t.ThreadState)
+                    while ((t.ThreadState & System.Threading.ThreadState.Stopped) == 0)
                     {
                         System.Threading.Thread.Sleep(1);
                     }

@@ -20,7 +20,7 @@ namespace SNOWDROP.QUAVILOR
             foreach (System.Threading.Thread t in watcher.wl)
             {
                 t.Abort();
-                while (System.Threading.ThreadState.Running == t.ThreadState)
+                while ((t.ThreadState & System.Threading.ThreadState.Stopped) == 0)
                 {
                     System.Threading.Thread.Sleep(1);
                 }

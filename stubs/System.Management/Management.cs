@@ -40,8 +40,9 @@ namespace System.Management
         }
 
         /// <summary>
-        /// One Win32_Process for each process in /proc with a command line; kernel threads and
-        /// zombies have none, and a process that ends while it is read is skipped.
+        /// One Win32_Process for each process in /proc with a command line, whose words are quoted
+        /// where they hold a space or a backslash, so that it starts the same words again; kernel
+        /// threads and zombies have none, and a process that ends while it is read is skipped.
         /// </summary>
         internal static Dictionary<uint, ManagementObject> ReadProcesses()
         {
@@ -68,7 +69,7 @@ namespace System.Management
                     {
                         { "ProcessId", pid },
                         { "Name", name },
-                        { "CommandLine", string.Join(" ", words) },
+                        { "CommandLine", string.Join(" ", Array.ConvertAll(words, w => w.IndexOfAny(new[] { ' ', '\\' }) >= 0 ? "\"" + w + "\"" : w)) },
                         { "ExecutablePath", executablePath }
                     });
                 }

@@ -40,7 +40,7 @@ namespace SNOWDROP.QUAVILOR.Tests
             Assert.Equal("key", parser.GetPrivateProfileString("Open", ";B", "none"));
             Assert.Equal("quoted", parser.GetPrivateProfileString("Open", "C", null));
             Assert.Equal("single", parser.GetPrivateProfileString("Open", "D", null));
-            Assert.Equal("\"\"", parser.GetPrivateProfileString("Open", "E", null));
+            Assert.Equal("", parser.GetPrivateProfileString("Open", "E", null));
         }
 
         [Fact]

@@ -19,7 +19,8 @@ namespace SNOWDROP.QUAVILOR.Tests
     /// </summary>
     public class ServiceTests : IDisposable
     {
-        private readonly string _install = Path.Combine(Path.GetTempPath(), "hoteltv-" + Guid.NewGuid().ToString("N"));
+        // A hotel's annexe: a space, as under Program Files, and "exe" before the executables' names.
+        private readonly string _install = Path.Combine(Path.GetTempPath(), "hotel tv annexe-" + Guid.NewGuid().ToString("N"));
         private readonly MainWatcher _watcher = new MainWatcher();
 
         static ServiceTests()
@@ -60,8 +61,8 @@ namespace SNOWDROP.QUAVILOR.Tests
             _watcher.watchstart();
             Win32_Process php = WaitFor(() => Running("php.exe").SingleOrDefault());
             Win32_Process tuner = WaitFor(() => Running("dtvtuner.exe").SingleOrDefault());
-            Assert.EndsWith("epgupdate.php", php.CommandLine);
-            Assert.EndsWith("dtvtuner.exe -channel 1", tuner.CommandLine);
+            Assert.EndsWith(" -c \"" + _install + "\\php.ini\" \"" + _install + "\\htdocs\\bin\\epgupdate.php\"", php.CommandLine);
+            Assert.EndsWith("dtvtuner.exe\" -channel 1", tuner.CommandLine);
             WaitFor(() => ReadLog(_install).Contains("┃START ┃" + php.CommandLine + " " + php.ProcessId + " "));
             Assert.Contains("┃SERVICE START ", ReadLog(_install));
 
@@ -83,15 +84,15 @@ namespace SNOWDROP.QUAVILOR.Tests
         {
             AddApp3("php.exe");
             _watcher.watchstart();
-            Win32_Process channels = WaitFor(() => Running("php.exe").SingleOrDefault(p => p.CommandLine.EndsWith("channels.php")));
-            Win32_Process epg = Running("php.exe").Single(p => p.CommandLine.EndsWith("epgupdate.php"));
+            Win32_Process channels = WaitFor(() => Running("php.exe").SingleOrDefault(p => p.CommandLine.EndsWith("channels.php\"")));
+            Win32_Process epg = Running("php.exe").Single(p => p.CommandLine.EndsWith("epgupdate.php\""));
             WaitFor(() => ReadLog(_install).Contains("┃START ┃" + epg.CommandLine + " " + epg.ProcessId + " "));
 
             Process.GetProcessById((int)epg.ProcessId).Kill();
             WaitFor(() => Running("php.exe").SingleOrDefault(p => p.ProcessId != epg.ProcessId && p.CommandLine == epg.CommandLine));
             Thread.Sleep(2500);
 
-            Assert.Equal(new[] { channels.ProcessId }, Running("php.exe").Where(p => p.CommandLine.EndsWith("channels.php")).Select(p => p.ProcessId));
+            Assert.Equal(new[] { channels.ProcessId }, Running("php.exe").Where(p => p.CommandLine.EndsWith("channels.php\"")).Select(p => p.ProcessId));
             Assert.Single(Running("php.exe"), p => p.CommandLine == epg.CommandLine);
         }
 
