@@ -10,8 +10,8 @@ namespace SNOWDROP.QUAVILOR
 {
     class MainWatcher
     {
-        public List<Thread> wl = new List<Thread>();
-        public List<ProcessWatcher.ProcessWatcher> pwl = new List<ProcessWatcher.ProcessWatcher>();
+        public List<Thread> watcherThreads = new List<Thread>();
+        public List<ProcessWatcher.ProcessWatcher> processWatchers = new List<ProcessWatcher.ProcessWatcher>();
         private ProcessWatcher.ProcessWatcher procWatcher;
         public MainWatcher()
         {
@@ -54,45 +54,45 @@ namespace SNOWDROP.QUAVILOR
                 for (int i = 1; i <= iniCount; i++)
                 {
                     INIItem appheader = parser.GetAppHeaderItem("App" + i.ToString());
-                    String wParam = parser.GetPrivateProfileString("App" + i.ToString(),"PHP",null).Trim();
-                    String lParam = parser.GetPrivateProfileString("App" + i.ToString(),"EXEC",null).Trim();
+                    String parameter = parser.GetPrivateProfileString("App" + i.ToString(),"PHP",null).Trim();
+                    String executable = parser.GetPrivateProfileString("App" + i.ToString(),"EXEC",null).Trim();
                     Log.WriteLine("SERVICE START " + " DateTime:" + DateTime.Now);
                     // PHP entries run through the interpreter in Server\PHP5 with the install's
                     // php.ini; others run from htdocs\bin.
-                    if (lParam.Trim() == "php.exe")
+                    if (executable.Trim() == "php.exe")
                     {
 
-                        procWatcher = new ProcessWatcher.ProcessWatcher(lParam, wParam, watchtime);
+                        procWatcher = new ProcessWatcher.ProcessWatcher(executable, parameter, watchtime);
                         procWatcher.ProcessCreated += procWatcher_ProcessCreated;
                         procWatcher.ProcessDeleted += procWatcher_ProcessDeleted;
                         procWatcher.Start();
-                        pwl.Add(procWatcher);
+                        processWatchers.Add(procWatcher);
                        
-                        // Each watcher gets its own blocking thread, kept in wl so it can be
-                        // aborted at stop.
+                        // Each watcher gets its own blocking thread, kept in watcherThreads so it
+                        // can be aborted at stop.
                         MainWatcher watcher = new MainWatcher();
                         Thread t = new Thread(watcher.watch);
                         t.Start(procWatcher);
-                        wl.Add(t);
-                        String strCmdLine = installPath + "\\Server\\PHP5\\" + lParam;
+                        watcherThreads.Add(t);
+                        String strCmdLine = installPath + "\\Server\\PHP5\\" + executable;
                         // With install path C:\H this gives -c "C:\H\php.ini" "C:\H\<BIN>\<PHP>"; the
                         // quotes keep a path with spaces one argument.
-                        String strCmdParam = "-c \"" + installPath + "\\php.ini\" \"" + installPath + @"\" + bin + @"\" + wParam + "\"";
+                        String strCmdParam = "-c \"" + installPath + "\\php.ini\" \"" + installPath + @"\" + bin + @"\" + parameter + "\"";
                         ProcessStart(strCmdLine, strCmdParam);
                     }
                     else
                     {
-                        procWatcher = new ProcessWatcher.ProcessWatcher(lParam, wParam, watchtime);
+                        procWatcher = new ProcessWatcher.ProcessWatcher(executable, parameter, watchtime);
                         procWatcher.ProcessCreated += procWatcher_ProcessCreated;
                         procWatcher.ProcessDeleted += procWatcher_ProcessDeleted;
                         procWatcher.Start();
-                        pwl.Add(procWatcher);
+                        processWatchers.Add(procWatcher);
 
                         MainWatcher watcher = new MainWatcher();
                         Thread t = new Thread(watcher.watch);
                         t.Start(procWatcher);
-                        wl.Add(t);
-                        ProcessStart(installPath + "\\htdocs\\bin\\" + lParam, wParam, ProcessWindowStyle.Minimized);
+                        watcherThreads.Add(t);
+                        ProcessStart(installPath + "\\htdocs\\bin\\" + executable, parameter, ProcessWindowStyle.Minimized);
                    }
 
                 }
@@ -199,7 +199,7 @@ namespace SNOWDROP.QUAVILOR
             {
                 Log.WriteLine("SERVICE STOP " + " DateTime:" + DateTime.Now);
                 // Threads are aborted before their watchers are stopped.
-                foreach (Thread t in wl)
+                foreach (Thread t in watcherThreads)
                 {
                     t.Abort(t);
                     while ((t.ThreadState & System.Threading.ThreadState.Stopped) == 0)
@@ -207,7 +207,7 @@ namespace SNOWDROP.QUAVILOR
                         System.Threading.Thread.Sleep(1);
                     }
                 }
-                foreach (ProcessWatcher.ProcessWatcher procWatcher in pwl)
+                foreach (ProcessWatcher.ProcessWatcher procWatcher in processWatchers)
                 {
                     procWatcher.Stop(); 
                 }

@@ -17,7 +17,7 @@ namespace SNOWDROP.QUAVILOR
         }
         protected override void OnStop()
         {
-            foreach (System.Threading.Thread t in watcher.wl)
+            foreach (System.Threading.Thread t in watcher.watcherThreads)
             {
                 t.Abort();
                 while ((t.ThreadState & System.Threading.ThreadState.Stopped) == 0)
