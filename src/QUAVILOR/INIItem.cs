@@ -76,7 +76,7 @@ namespace SNOWDROP.QUAVILOR
 		private string _key = "";
 		private object _value = "";
 
-		#region Methodss
+		#region Methods
 		/// <summary>
 		/// Comment, Unknown Type은 값이 없으므로 originalLine 을 value 값으로 가진다.
 		/// </summary>

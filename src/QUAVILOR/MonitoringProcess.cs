@@ -1,5 +1,4 @@
 using System.Management;
-using SNOWDROP.QUAVILOR;
 namespace SNOWDROP.QUAVILOR
 {
     /// <summary>
